@@ -377,7 +377,7 @@ namespace WhiteKnuckle.Cinema {
             // the menu but is never tinted.
             Color tint = GUI.color; GUI.color = new Color(1f, 1f, 1f, tint.a);
             if (coloredArt != null) GUI.DrawTexture(art, coloredArt, ScaleMode.ScaleToFit, true);
-            else if (sprite != null && sprite.texture != null) { Vector4 outer = Sprites.DataUtility.GetOuterUV(sprite); Rect src = sprite.rect; float scale = Mathf.Min((art.width - 8f) / Mathf.Max(1f, src.width), (art.height - 8f) / Mathf.Max(1f, src.height)); Vector2 size = src.size * scale; GUI.DrawTextureWithTexCoords(new Rect(art.center - size * .5f, size), sprite.texture, new Rect(outer.x, outer.y, outer.z - outer.x, outer.w - outer.y), true); }
+            else if (sprite != null && sprite.texture != null) { Vector4 outer = UnityEngine.Sprites.DataUtility.GetOuterUV(sprite); Rect src = sprite.rect; float scale = Mathf.Min((art.width - 8f) / Mathf.Max(1f, src.width), (art.height - 8f) / Mathf.Max(1f, src.height)); Vector2 size = src.size * scale; GUI.DrawTextureWithTexCoords(new Rect(art.center - size * .5f, size), sprite.texture, new Rect(outer.x, outer.y, outer.z - outer.x, outer.w - outer.y), true); }
             else GUI.Label(art, Loc.Text("Нет миниатюры", "No thumbnail"), label);
             GUI.color = tint;
             GUILayout.Label(c.Name, heading);

@@ -10,61 +10,6 @@ using UnityEngine.SceneManagement;
 
 namespace WhiteKnuckle.Cinema
 {
-    /// <summary>
-    /// A fixed 60-frame clock for recorded takes. It keeps the previous capture, target-rate and
-    /// vSync settings and puts them back on Stop.
-    /// </summary>
-    internal sealed class TakeClock
-    {
-        private int oldCapture;
-        private int oldTarget;
-        private int oldVsync;
-        private long frame;
-        internal bool Active { get; private set; }
-        /// <summary>
-        /// Negative frames count as zero, and each frame is 1/60 s: frame 150 reads 2.5.
-        /// </summary>
-        internal double Seconds { get { return Math.Max(0L, frame) / 60.0; } }
-
-        internal void Start(float delay)
-        {
-            // Stop runs first so that a second Start restores the earlier settings before saving
-            // them. Otherwise the saved values would be this clock's own 60s.
-            Stop();
-            oldCapture = Time.captureFramerate;
-            oldTarget = Application.targetFrameRate;
-            oldVsync = QualitySettings.vSyncCount;
-            // The delay is stored as negative frames, so Seconds reads 0 until the delay has
-            // passed. For example, a delay of 1.5 gives frame -90, and the clock starts counting
-            // after 90 Advance calls.
-            frame = -(long)Math.Round(delay * 60f);
-            Active = true;
-            Maintain();
-        }
-        /// <summary>
-        /// This can be called any number of times. It writes the fixed values only while a take is
-        /// active.
-        /// </summary>
-        internal void Maintain()
-        {
-            if (!Active) return;
-            // With a capture frame rate set, Unity advances game time by exactly 1/60 s per
-            // rendered frame, whatever the real time.
-            Time.captureFramerate = 60;
-            Application.targetFrameRate = 60;
-            // vSync is turned off because Unity ignores targetFrameRate while vSync is on.
-            QualitySettings.vSyncCount = 0;
-        }
-        internal void Advance() { if (Active) frame += 1; }
-        internal void Stop()
-        {
-            if (!Active) return;
-            Active = false;
-            Time.captureFramerate = oldCapture;
-            Application.targetFrameRate = oldTarget;
-            QualitySettings.vSyncCount = oldVsync;
-        }
-    }
     internal sealed class WorldSession
     {
         private readonly CinemaPlugin p;
