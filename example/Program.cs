@@ -72,6 +72,7 @@ static class Program
                 if (GuiHost.Slide(int.Parse(parts[0]), float.Parse(parts[1]))) Engine.Frame();
                 else Console.WriteLine("No slider #" + parts[0] + ".");
                 break;
+            case "set": Set(parts[0], parts[1]); Engine.Frame(); break;
             case "console": Console.WriteLine(StandInGame.Console(rest)); Engine.Frame(); break;
             case "screen": Console.WriteLine(GuiHost.Dump()); break;
             case "status":
@@ -94,6 +95,24 @@ static class Program
             default: Console.WriteLine("Unknown command: " + word[0]); break;
         }
         return true;
+    }
+
+    /// <summary>
+    /// What the host holds outside the plug-in: Steam's game language, the player's language in
+    /// the game, the game mode's cheat rule, the companion mod's menu, the console, window focus.
+    /// </summary>
+    static void Set(string what, string value)
+    {
+        switch (what)
+        {
+            case "steam": Steamworks.SteamClient.IsValid = true; Steamworks.SteamApps.GameLanguage = value; break;
+            case "gamelanguage": StandInGame.SetGameLanguage(value); break;
+            case "cheats": StandInGame.SetCheatsAllowed(bool.Parse(value)); break;
+            case "companion": MineKnuckle.MineKnucklePlugin.AnyMenuOpen = bool.Parse(value); break;
+            case "console": StandInGame.ShowConsole(bool.Parse(value)); break;
+            case "focus": Engine.SetFocus(bool.Parse(value)); break;
+            default: Console.WriteLine("Unknown setting: " + what); break;
+        }
     }
 
     static KeyCode Key(string name) => Enum.Parse<KeyCode>(name.Trim(), true);
