@@ -238,12 +238,12 @@ namespace WhiteKnuckle.Cinema
         /// Replaces Input.GetAxis inside the free camera's Update, and other axes pass through.
         /// While the zoom shortcut owns the wheel, the camera reads 0 scroll. After release it
         /// keeps reading 0 until the axis is near zero, so the end of the same scroll is not passed
-        /// on.
+        /// on. Mouse look is read through LookAxis.
         /// </summary>
         internal static float FreecamAxis(string axis)
         {
             CinemaPlugin plugin = CinemaPlugin.Instance;
-            float value = UnityEngine.Input.GetAxis(axis);
+            float value = LookAxis(axis, true);
             if (axis != "Mouse ScrollWheel" || plugin == null || !plugin.isActiveAndEnabled ||
                 plugin.Wheel == null) return value;
             CinemaZoomWheel wheel = plugin.Wheel;
@@ -256,26 +256,63 @@ namespace WhiteKnuckle.Cinema
             if (CameraMath.Finite(value) && Math.Abs(value) < 0.0001f) wheel.ownsWheelBurst = false;
             return 0f;
         }
+
+        /// <summary>
+        /// Replaces Input.GetAxis inside the player's Update: mouse look goes through LookAxis.
+        /// </summary>
+        internal static float PlayerAxis(string axis)
+        {
+            return LookAxis(axis, false);
+        }
+
+        /// <summary>
+        /// Mouse X and Y are read as one delta through the lens's look processing (gain; for the
+        /// player also smoothing, cached per frame), so each axis gets its component. Other axes
+        /// pass through.
+        /// </summary>
+        private static float LookAxis(string axis, bool freecam)
+        {
+            CinemaPlugin plugin = CinemaPlugin.Instance;
+            if (axis != "Mouse X" && axis != "Mouse Y" || plugin == null || !plugin.isActiveAndEnabled ||
+                plugin.Lenses == null) return UnityEngine.Input.GetAxis(axis);
+            Vector2 look = plugin.Lenses.ProcessLook(freecam,
+                new Vector2(UnityEngine.Input.GetAxis("Mouse X"), UnityEngine.Input.GetAxis("Mouse Y")));
+            return axis == "Mouse X" ? look.x : look.y;
+        }
     }
 
     [HarmonyPatch(typeof(DebugCameraController), "Update")]
     internal static class FreecamZoomWheelPatch
     {
         /// <summary>
-        /// Swaps each direct call to Input.GetAxis(string) for FreecamAxis, which takes and returns
-        /// the same types.
+        /// Swaps each direct call to Input.GetAxis(string) for FreecamAxis (PlayerAxis in the
+        /// player's Update), which takes and returns the same types.
         /// </summary>
         internal static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+            System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase method)
         {
             var original = AccessTools.Method(typeof(Input), "GetAxis", new[] { typeof(string) });
-            var filtered = AccessTools.Method(typeof(CinemaZoomWheel), "FreecamAxis");
+            var filtered = AccessTools.Method(typeof(CinemaZoomWheel),
+                method.DeclaringType == typeof(ENT_Player) ? "PlayerAxis" : "FreecamAxis");
             foreach (CodeInstruction instruction in instructions)
             {
                 if (instruction.opcode == System.Reflection.Emit.OpCodes.Call &&
                     object.Equals(instruction.operand, original)) instruction.operand = filtered;
                 yield return instruction;
             }
+        }
+    }
+
+    [HarmonyPatch(typeof(ENT_Player), "Update")]
+    internal static class PlayerLookPatch
+    {
+        /// <summary>
+        /// The player's mouse look is filtered by the same swap as the free camera's.
+        /// </summary>
+        internal static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
+            System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase method)
+        {
+            return FreecamZoomWheelPatch.Transpiler(instructions, method);
         }
     }
 
