@@ -11,7 +11,8 @@ using WhiteKnuckle.Cinema;
 
 static class Program
 {
-    static int logRead, urlsShown;
+    static int logRead, urlsShown, errorsShown;
+    static string handsSeen;
 
     static int Main(string[] args)
     {
@@ -21,6 +22,14 @@ static class Program
         GameObject manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         manager.AddComponent<CinemaPlugin>();
+        // What the hands' camera draws: each hand's place across the view (0..1), or hidden.
+        Camera.onPreRender += c =>
+        {
+            ENT_Player player = ENT_Player.playerObject;
+            if (player != null && c == player.overlayCam)
+                handsSeen = string.Join(", ", player.hands.Select(h => h.handModel.name + (h.handSprite.forceRenderingOff ? " hidden"
+                    : $" at x {c.WorldToViewportPoint(h.handSprite.bounds.center).x:0.###}")));
+        };
         Engine.Frame();
         string line;
         while ((line = input.ReadLine()) != null)
@@ -35,6 +44,9 @@ static class Program
             }
             foreach (string url in Application.OpenedUrls.Skip(urlsShown)) Console.WriteLine("Opened URL: " + url);
             urlsShown = Application.OpenedUrls.Count;
+            // Exceptions thrown in a frame (the engine logs them and goes on).
+            foreach (string error in Engine.Errors.Skip(errorsShown)) Console.WriteLine(error);
+            errorsShown = Engine.Errors.Count;
         }
         Run("quit");
         return 0;
@@ -61,7 +73,7 @@ static class Program
             case "wheel": Engine.SetWheel(float.Parse(rest)); Engine.Frame(); break;
             case "mouse": Engine.SetMouseDelta(float.Parse(parts[0]), float.Parse(parts[1])); Engine.Frame(); break;
             case "click":
-                if (GuiHost.Click(rest)) Engine.Frames(2);
+                if (parts.Length == 2 && (parts[0] == "button" || parts[0] == "toggle") && int.TryParse(parts[1], out int n) ? GuiHost.Click(parts[0], n) : GuiHost.Click(rest)) Engine.Frames(2);
                 else Console.WriteLine("No control reads \"" + rest + "\".");
                 break;
             case "type":
@@ -78,11 +90,14 @@ static class Program
             case "status":
                 CinemaPlugin plugin = CinemaPlugin.Instance;
                 Console.WriteLine(plugin != null && plugin.StatusVisible ? plugin.Status.ToString() : "(no status)");
+                if (CL_GameManager.gMan != null) Console.WriteLine(CL_GameManager.gMan.isPaused ? "Game paused." : "Game running.");
                 break;
             case "camera":
                 Camera view = CinemaPlugin.ViewCamera;
                 if (view == null) { Console.WriteLine("No camera."); break; }
                 Console.WriteLine($"{view.name}: position {view.transform.position}, rotation {view.transform.eulerAngles}, FOV {view.fieldOfView:0.##}, last render FOV {view.LastRenderFieldOfView:0.##}");
+                if (ENT_Player.playerObject != null && view == ENT_Player.playerObject.cam && CL_UIManager.instance != null)
+                    Console.WriteLine($"Last render: {handsSeen}; HUD meters at x {((RectTransform)CL_UIManager.instance.uiMeterLayoutRoot).anchorMin.x:0.###}");
                 break;
             case "log":
                 string log = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
@@ -105,7 +120,8 @@ static class Program
     {
         switch (what)
         {
-            case "steam": Steamworks.SteamClient.IsValid = true; Steamworks.SteamApps.GameLanguage = value; break;
+            // The plug-in reads Steam at most once a second: a second passes, as if Steam had said so from the start.
+            case "steam": Steamworks.SteamClient.IsValid = true; Steamworks.SteamApps.GameLanguage = value; Engine.Frames(60); break;
             case "gamelanguage": StandInGame.SetGameLanguage(value); break;
             case "cheats": StandInGame.SetCheatsAllowed(bool.Parse(value)); break;
             case "companion": MineKnuckle.MineKnucklePlugin.AnyMenuOpen = bool.Parse(value); break;

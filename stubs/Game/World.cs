@@ -15,7 +15,9 @@ using UnityEngine.Rendering;
 public class WorldLoader : MonoBehaviour
 {
     public const float LevelHeight = 30f, LevelWidth = 20f;
-    public const int InitialLevels = 3, LevelsPerContinuation = 2, MaxLevels = 12;
+    public const int InitialLevels = 3, LevelsPerContinuation = 2;
+    /// <summary>How many levels a world has; the last one ends it (the host may set a longer world).</summary>
+    public static int MaxLevels = 12;
 
     static readonly string[][] RegionLevels =
     {
@@ -65,7 +67,7 @@ public class WorldLoader : MonoBehaviour
 
     internal static void ResetStatics()
     {
-        instance = null; initialized = isLoaded = customSeed = false; presetSeed = "0";
+        instance = null; initialized = isLoaded = customSeed = false; presetSeed = "0"; MaxLevels = 12;
     }
 
     void Awake() { instance = this; }

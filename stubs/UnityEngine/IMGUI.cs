@@ -319,6 +319,8 @@ namespace UnityEngine
         public bool Enabled { get; internal set; }
         public float Min { get; internal set; }
         public float Max { get; internal set; }
+        /// <summary>GUI.color when the control was drawn (the tint of textures and controls).</summary>
+        public Color Color { get; internal set; }
         static string F(float v) => Math.Round(v, 1).ToString("0.#", CultureInfo.InvariantCulture);
         public override string ToString()
         {
@@ -466,7 +468,7 @@ namespace UnityEngine
         {
             counters.TryGetValue(kind, out int n); counters[kind] = ++n; controlIds++;
             Vector2 a = ToScreen(new Vector2(local.x, local.y)), b = ToScreen(new Vector2(local.xMax, local.yMax));
-            var control = new GuiControl { Kind = kind, Index = n, Text = text ?? "", Value = value, Rect = new Rect(a.x, a.y, b.x - a.x, b.y - a.y), Enabled = GUI.enabled };
+            var control = new GuiControl { Kind = kind, Index = n, Text = text ?? "", Value = value, Rect = new Rect(a.x, a.y, b.x - a.x, b.y - a.y), Enabled = GUI.enabled, Color = GUI.color };
             pass.Add(control);
             var hit = new Hit();
             Pending act = pending;
