@@ -91,6 +91,10 @@ static class Program
                 CinemaPlugin plugin = CinemaPlugin.Instance;
                 Console.WriteLine(plugin != null && plugin.StatusVisible ? plugin.Status.ToString() : "(no status)");
                 if (CL_GameManager.gMan != null) Console.WriteLine(CL_GameManager.gMan.isPaused ? "Game paused." : "Game running.");
+                // What the player carries and wears: the inventory, each hand's glove and colour, the saved hammer.
+                if (Inventory.instance != null) Console.WriteLine("Inventory: " + (Inventory.instance.items.Count == 0 ? "empty" : string.Join(", ", Inventory.instance.items.Select(i => i.GetFullItemName()))));
+                if (ENT_Player.playerObject != null) Console.WriteLine("Hands: " + string.Join(" / ", ENT_Player.playerObject.hands.Select(h => h.currentCosmetics.FirstOrDefault(c => c != null) is Cosmetic_HandItem g ? g.cosmeticInfo.cosmeticName + " colour " + (g.currentPaletteId + 1) : "bare"))
+                    + "; hammer: " + (SettingsManager.settings?.cosmeticSaveData.GetCosmeticWithTag("hammer")?.id ?? "none"));
                 break;
             case "camera":
                 Camera view = CinemaPlugin.ViewCamera;
