@@ -81,8 +81,6 @@ public static class StandInGame
         LoadMenu();
     }
 
-    public static bool InRun { get { return CL_GameManager.IsInGame(); } }
-
     /// <summary>Whether the current game mode lets the console's cheats be used.</summary>
     public static void SetCheatsAllowed(bool allowed)
     {

@@ -36,15 +36,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width));
-            Screen.width = width; Screen.height = height; fullScreen = fullscreen;
-        }
-        internal static void Reset() { width = 1920; height = 1080; fullScreen = true; }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public static class Cursor
@@ -442,7 +435,7 @@ namespace UnityEngine
             pending = null; inputPass = false; Layout = new GuiLayoutEngine(); GUI.ResetState();
             GUIUtility.hotControl = 0; GUIUtility.keyboardControl = 0; MousePosition = new Vector2(-1f, -1f);
             Event.current = new Event { type = EventType.Layout, screenMousePosition = MousePosition };
-            Screen.Reset(); Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
         }
 
         // ---- coordinates ----

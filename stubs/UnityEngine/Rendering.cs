@@ -86,12 +86,9 @@ namespace UnityEngine
         /// <summary>Normalized viewport rectangle (0..1 of the screen or target).</summary>
         public Rect rect = new Rect(0, 0, 1, 1);
         float aspectOverride = -1f;
-        /// <summary>Stand-in extra: the field of view, position and rotation the last render of this camera used
-        /// (read after onPreCull/onPreRender, i.e. with every per-render override applied); NaN/zero before any render.</summary>
+        /// <summary>Stand-in extra: the field of view the last render of this camera used (read after
+        /// onPreCull/onPreRender, i.e. with every per-render override applied); NaN before any render.</summary>
         public float LastRenderFieldOfView { get; private set; } = float.NaN;
-        public Vector3 LastRenderPosition { get; private set; }
-        public Quaternion LastRenderRotation { get; private set; }
-        public int RenderCount { get; private set; }
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main
@@ -179,7 +176,7 @@ namespace UnityEngine
             if (!cam) return;
             Fire(onPreRender, cam);
             if (!cam) return;
-            cam.LastRenderFieldOfView = cam.fieldOfView; cam.LastRenderPosition = cam.transform.position; cam.LastRenderRotation = cam.transform.rotation; cam.RenderCount++;
+            cam.LastRenderFieldOfView = cam.fieldOfView;
             if (cam.targetTexture != null && cam.clearFlags != CameraClearFlags.Depth && cam.clearFlags != CameraClearFlags.Nothing)
                 cam.targetTexture.Fill(cam.backgroundColor); // no geometry is drawn, so the background is the image
             Fire(onPostRender, cam);
