@@ -73,7 +73,7 @@ public class DebugCameraController : MonoBehaviour
         }
 
         targetRotation.y += Input.GetAxis("Mouse X") * turnSpeed;
-        targetRotation.x = Mathf.Clamp(targetRotation.x - Input.GetAxis("Mouse Y") * turnSpeed, -89f, 89f);
+        targetRotation.x = Mathf.Clamp(Mathf.DeltaAngle(0f, targetRotation.x) - Input.GetAxis("Mouse Y") * turnSpeed, -89f, 89f);
 
         Vector3 input = Vector3.zero;
         if (Input.GetKey(KeyCode.W)) input.z += 1f;

@@ -59,6 +59,7 @@ namespace WKCinema.Tests
         public void ResetToPlayerMovesTheFreecamToThePlayersView()
         {
             StartRun();
+            Engine.SetMouseDelta(0f, 10f); Engine.Frame();   // the player looks 2° up
             Press(KeyCode.F3);
             Engine.Frame();
             Fly(KeyCode.W, 30);
@@ -66,6 +67,8 @@ namespace WKCinema.Tests
             Click("Reset camera to player");
             Assert.Equal("Freecam returned to the player. Saved view reset.", Status);
             Assert.True(Vector3.Distance(ENT_Player.playerObject.cam.transform.position, Free.transform.position) < 0.001f);
+            Press(KeyCode.Escape); Engine.Frames(30);
+            Assert.True(Quaternion.Angle(ENT_Player.playerObject.cam.transform.rotation, Free.transform.rotation) < 0.01f);
         }
 
         [Fact]

@@ -89,8 +89,11 @@ namespace WKCinema.Tests
         [Fact]
         public void OneOrbitCirclesTheCenterFacingItAndEndsAtTheStartView()
         {
-            StartRun("1"); Press(KeyCode.F3); Press(KeyCode.LeftShift, KeyCode.F4);
+            // Looking 10° up: the center lands on the wall above the camera.
+            StartRun("1"); Press(KeyCode.F3); Engine.Frames(2); Engine.SetMouseDelta(0f, 50f); Engine.Frames(60);
+            Press(KeyCode.LeftShift, KeyCode.F4);
             Vector3 start = View.position, facing = View.forward, center = Plugin.Orbit.Center;
+            Assert.True(center.y > start.y + 2f);
             Page("360°");
             Click("Loop continuously; uncheck for one full orbit");
             Type(7, "180"); ClickNth("Apply", 4);     // 180°/s: one circle in 2 s
@@ -105,7 +108,7 @@ namespace WKCinema.Tests
             }
             Engine.Frames(30);
             Assert.Equal("Full orbit complete. The camera is at the starting view.", Status);
-            Assert.True(Near(start, View.position) && Near(facing, View.forward));
+            Assert.True(Near(start, View.position) && Near(facing, View.forward), View.eulerAngles.ToString());
             Assert.False(Plugin.Orbit.Playing);
         }
 
