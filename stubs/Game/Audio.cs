@@ -120,14 +120,6 @@ public class UT_AudioClipHandler : MonoBehaviour
 {
     public List<AudioSet> audioSets = new List<AudioSet>();
 
-    /// <summary>Plays the set with that name; false if there is none.</summary>
-    public bool PlaySet(string name)
-    {
-        var set = audioSets.Find(s => s != null && s.name == name);
-        if (set == null) return false;
-        set.PlaySound();
-        return true;
-    }
 
     [Serializable]
     public class AudioSet

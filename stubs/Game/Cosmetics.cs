@@ -151,7 +151,6 @@ public static class CL_ProgressionManager
 
     public static bool HasProgressionUnlock(string id) => !string.IsNullOrEmpty(id) && unlocks.Contains(id);
 
-    public static void SetUnlock(string id, bool unlocked) { if (unlocked) unlocks.Add(id); else unlocks.Remove(id); }
 }
 
 [Serializable]

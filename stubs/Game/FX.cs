@@ -119,16 +119,14 @@ public class CL_Lamp : MonoBehaviour
     public Animations anim = Animations.None;
     public Color color = Color.white;
 
-    float fade = 1f, fadeTarget = 1f;
+    float fade = 1f;
     float seed;
 
     public void SetColor(Color value) { color = value; }
 
     /// <summary>Sets the fade level at once (no easing).</summary>
-    public void InstantFade(float value) { fade = fadeTarget = Mathf.Clamp01(value); }
+    public void InstantFade(float value) { fade = Mathf.Clamp01(value); }
 
-    /// <summary>Eases the lamp toward a fade level.</summary>
-    public void FadeTo(float value) { fadeTarget = Mathf.Clamp01(value); }
 
     void OnEnable()
     {
@@ -145,7 +143,6 @@ public class CL_Lamp : MonoBehaviour
 
     void Update()
     {
-        fade = Mathf.MoveTowards(fade, fadeTarget, Time.deltaTime * 2f);
         curRange = Mathf.MoveTowards(curRange, range, Time.deltaTime * range);
     }
 

@@ -63,7 +63,6 @@ public class WorldLoader : MonoBehaviour
     }
 
     public static void SetPresetSeed(string value) { presetSeed = string.IsNullOrEmpty(value) ? "0" : value.Trim(); }
-    internal static string PresetSeed { get { return presetSeed; } }
 
     internal static void ResetStatics()
     {

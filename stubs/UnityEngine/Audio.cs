@@ -55,8 +55,8 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public bool mute, loop, playOnAwake = true;
-        public float volume = 1f, pitch = 1f, spatialBlend;
+        public bool mute, loop;
+        public float pitch = 1f, spatialBlend;
         public AudioClip clip;
         public AudioMixerGroup outputAudioMixerGroup;
         bool playing;
@@ -79,7 +79,6 @@ namespace UnityEngine
 
     public class AudioListener : Behaviour
     {
-        public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }
     }
 }

@@ -27,7 +27,6 @@ namespace UnityEngine
         public EventType type;
         public int button;
         public KeyCode keyCode;
-        public char character;
         // Like Unity's, the position is seen through the current GUI.matrix and group offsets.
         internal Vector2 screenMousePosition;
         public Vector2 mousePosition { get => GuiHost.ToLocal(screenMousePosition); set => screenMousePosition = GuiHost.ToScreen(value); }
@@ -136,7 +135,6 @@ namespace UnityEngine
             foreach (GUIStyle s in new[] { box, button, toggle, label, textField, textArea, window }) s.normal.textColor = new Color(0.9f, 0.9f, 0.9f, 1f);
         }
         static GUIStyle Make(string name, int l, int r, int t, int b) => new GUIStyle { name = name, padding = new RectOffset(l, r, t, b), margin = new RectOffset(4, 4, 2, 2) };
-        public GUIStyle FindStyle(string styleName) => Find(styleName);
         internal GUIStyle Find(string n)
         {
             foreach (GUIStyle s in new[] { box, button, toggle, label, textField, textArea, window, horizontalSlider, horizontalSliderThumb, scrollView })
@@ -275,7 +273,6 @@ namespace UnityEngine
             => GUI.HorizontalSlider(GuiHost.Layout.Next(GUIContent.none, slider, options), value, leftValue, rightValue, slider, thumb);
 
         public static void Space(float pixels) => GuiHost.Layout.Space(pixels);
-        public static void FlexibleSpace() => GuiHost.Layout.Space(0f);
 
         public static void BeginArea(Rect screenRect) => GuiHost.Layout.BeginArea(screenRect);
         public static void EndArea() => GuiHost.Layout.EndArea();

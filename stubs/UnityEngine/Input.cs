@@ -9,13 +9,12 @@ namespace UnityEngine
 {
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> oneFrame = new HashSet<KeyCode>();
         internal static Vector2 mouseDelta, wheel;
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static Vector2 mouseScrollDelta => wheel;
 
@@ -42,16 +41,16 @@ namespace UnityEngine
         internal static void Release(KeyCode key)
         {
             oneFrame.Remove(key);
-            if (held.Remove(key)) up.Add(key);
+            held.Remove(key);
         }
         internal static void EndFrame()
         {
-            down.Clear(); up.Clear();
-            foreach (KeyCode k in oneFrame) if (held.Remove(k)) up.Add(k);
+            down.Clear();
+            foreach (KeyCode k in oneFrame) held.Remove(k);
             oneFrame.Clear();
             mouseDelta = Vector2.zero; wheel = Vector2.zero;
         }
-        internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); oneFrame.Clear(); mouseDelta = wheel = Vector2.zero; }
+        internal static void Reset() { held.Clear(); down.Clear(); oneFrame.Clear(); mouseDelta = wheel = Vector2.zero; }
     }
 
     public enum KeyCode

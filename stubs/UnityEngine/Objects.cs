@@ -80,7 +80,6 @@ namespace UnityEngine
             else if (obj is ScriptableObject) { Lifecycle.Call(obj, Magic.OnDisable); Lifecycle.Call(obj, Magic.OnDestroy); obj.MarkDestroyed(); }
             else obj.MarkDestroyed();
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {

@@ -15,7 +15,6 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
 
     /// <summary>Second-order spherical harmonics: 3 colour channels × 9 coefficients; default is all zero.</summary>
     public struct SphericalHarmonicsL2 : IEquatable<SphericalHarmonicsL2>
@@ -33,7 +32,6 @@ namespace UnityEngine.Rendering
             return rgb * 9 + k;
         }
         public void Clear() { for (int i = 0; i < 27; i++) c[i] = 0; }
-        public void AddAmbientLight(Color color) { this[0, 0] += color.r; this[1, 0] += color.g; this[2, 0] += color.b; }
         public bool Equals(SphericalHarmonicsL2 o) { for (int i = 0; i < 27; i++) if (c[i] != o.c[i]) return false; return true; }
         public override bool Equals(object o) => o is SphericalHarmonicsL2 s && Equals(s);
         public override int GetHashCode() { int h = 0; for (int i = 0; i < 27; i++) h = h * 31 + c[i].GetHashCode(); return h; }
@@ -66,8 +64,6 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -100,8 +96,6 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera[] allCameras => Enabled().ToArray();
-        public static int allCamerasCount => Enabled().Count;
         static List<Camera> Enabled()
         {
             var list = new List<Camera>();
@@ -121,14 +115,11 @@ namespace UnityEngine
             get { Vector2 s = TargetSize; return new Rect(rect.x * s.x, rect.y * s.y, rect.width * s.x, rect.height * s.y); }
             set { Vector2 s = TargetSize; rect = new Rect(value.x / s.x, value.y / s.y, value.width / s.x, value.height / s.y); }
         }
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
         public float aspect
         {
             get { if (aspectOverride > 0) return aspectOverride; Rect p = pixelRect; return p.height > 0 ? p.width / p.height : 1f; }
             set => aspectOverride = value;
         }
-        public void ResetAspect() => aspectOverride = -1f;
 
         // Camera space: +z forward from the transform (scale ignored, as in Unity's view matrix).
         Vector3 ToCamera(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
@@ -153,13 +144,6 @@ namespace UnityEngine
             var local = new Vector3((position.x - 0.5f) * 2f * half.x, (position.y - 0.5f) * 2f * half.y, position.z);
             return transform.position + transform.rotation * local;
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
-            return ViewportToWorldPoint(new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z));
-        }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { Rect p = pixelRect; return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z); }
-        public Vector3 ScreenToViewportPoint(Vector3 position) { Rect p = pixelRect; return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z); }
 
         /// <summary>Renders now (also when disabled): callbacks fire as in Unity and the target is cleared to the background colour.</summary>
         public void Render() => RenderOnce(this);
@@ -204,11 +188,7 @@ namespace UnityEngine
         public Color color = Color.white;
     }
 
-    public class Canvas : Behaviour
-    {
-        public RenderMode renderMode;
-        public int sortingOrder;
-    }
+    public class Canvas : Behaviour { }
 
     // ---------------------------------------------------------------- Renderers and meshes
     public class Renderer : Component
@@ -219,8 +199,6 @@ namespace UnityEngine
         public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public int sortingOrder;
 
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value != null ? (Material[])value.Clone() : new Material[0]; instanced = false; } }
         public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { if (shared.Length == 0) shared = new Material[1]; shared[0] = value; instanced = false; } }
@@ -238,7 +216,6 @@ namespace UnityEngine
             instanced = true;
         }
 
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         /// <summary>World-space bounds: the local bounds' corners through the transform.</summary>
         public Bounds bounds
@@ -252,7 +229,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public Bounds localBounds => LocalBounds;
 
         public bool HasPropertyBlock() => blocks.Count > 0;
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
@@ -324,7 +300,6 @@ namespace UnityEngine
             }
         }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public int vertexCount => verts.Length;
         public void Clear() { verts = new Vector3[0]; tris = new int[0]; uvs = new Vector2[0]; bounds = default; }
         public void RecalculateBounds()
         {
@@ -376,13 +351,10 @@ namespace UnityEngine
             if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
             return id;
         }
-        internal static string IdToName(int id) { foreach (var p in ids) if (p.Value == id) return p.Key; return null; }
 
         public int GetPropertyCount() => properties.Count;
         public string GetPropertyName(int propertyIndex) => properties[Check(propertyIndex)].name;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => properties[Check(propertyIndex)].type;
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(GetPropertyName(propertyIndex));
-        public int FindPropertyIndex(string propertyName) => properties.FindIndex(p => p.name == propertyName);
         int Check(int i) { if (i < 0 || i >= properties.Count) throw new ArgumentOutOfRangeException("propertyIndex", "Property index is out of bounds."); return i; }
         internal bool Declares(int id, out ShaderPropertyType type)
         {
@@ -390,7 +362,6 @@ namespace UnityEngine
             type = default; return false;
         }
         public int passCount => 1;
-        public bool isSupported => true;
 
         public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
@@ -408,10 +379,6 @@ namespace UnityEngine
         public static void SetGlobalVector(int nameID, Vector4 value) => globals.Set(nameID, value);
         public static Vector4 GetGlobalVector(string name) => globals.GetVector(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) => globals.GetVector(nameID);
-        public static void SetGlobalTexture(string name, Texture value) => globals.Set(PropertyToID(name), value);
-        public static void SetGlobalTexture(int nameID, Texture value) => globals.Set(nameID, value);
-        public static Texture GetGlobalTexture(string name) => globals.GetTexture(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => globals.GetTexture(nameID);
 
         internal static void ResetStatics() { byName.Clear(); globals.Clear(); }
     }
@@ -451,19 +418,14 @@ namespace UnityEngine
             values.CopyFrom(source.values); keywords.UnionWith(source.keywords);
         }
         public Shader shader { get => m_shader; set { if (value != null) m_shader = value; } }
-        public int renderQueue { get => m_renderQueue >= 0 ? m_renderQueue : 2000; set => m_renderQueue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int passCount => 1;
-        public string[] shaderKeywords { get { var k = new string[keywords.Count]; keywords.CopyTo(k); return k; } set { keywords.Clear(); if (value != null) keywords.UnionWith(value); } }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => m_shader != null && m_shader.Declares(nameID, out _);
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public bool SetPass(int pass) => pass >= 0 && pass < passCount;
-        public void CopyPropertiesFromMaterial(Material mat) { values.Clear(); values.CopyFrom(mat.values); keywords.Clear(); keywords.UnionWith(mat.keywords); }
 
         public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values.Set(nameID, value);
@@ -471,8 +433,6 @@ namespace UnityEngine
         public float GetFloat(int nameID) => values.GetFloat(nameID);
         public void SetInt(string name, int value) => values.Set(Shader.PropertyToID(name), (float)value);
         public void SetInt(int nameID, int value) => values.Set(nameID, (float)value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), (Vector4)value);
         public void SetColor(int nameID, Color value) => values.Set(nameID, (Vector4)value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -501,16 +461,11 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => values.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => values.Has(nameID);
-        public bool HasFloat(int nameID) => values.Has<float>(nameID);
-        public bool HasColor(int nameID) => values.Has<Vector4>(nameID);
-        public bool HasVector(int nameID) => values.Has<Vector4>(nameID);
-        public bool HasTexture(int nameID) => values.Has<Texture>(nameID);
         public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values.Set(nameID, value);
         public float GetFloat(string name) => values.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => values.GetFloat(nameID);
         public void SetInt(int nameID, int value) => values.Set(nameID, (float)value);
-        public int GetInt(int nameID) => (int)values.GetFloat(nameID);
         public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), (Vector4)value);
         public void SetColor(int nameID, Color value) => values.Set(nameID, (Vector4)value);
         public Color GetColor(string name) => values.GetVector(Shader.PropertyToID(name));
@@ -529,7 +484,6 @@ namespace UnityEngine
         public virtual int height { get => h; set => throw new NotSupportedException("Setting height is not supported."); }
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -538,7 +492,6 @@ namespace UnityEngine
         bool readable = true, mipChain;
         public TextureFormat format { get; private set; }
         public bool isReadable => readable;
-        public int mipmapCount => mipChain ? (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) + 1 : 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -551,10 +504,9 @@ namespace UnityEngine
         internal bool Reinitialize(int width, int height, TextureFormat f) { format = f; Allocate(width, height); return true; }
         public bool Reinitialize(int width, int height) => Reinitialize(width, height, format);
 
-        static Texture2D white, black, gray;
+        static Texture2D white, black;
         public static Texture2D whiteTexture => Builtin(ref white, "UnityWhite", Color.white);
         public static Texture2D blackTexture => Builtin(ref black, "UnityBlack", new Color(0, 0, 0, 1));
-        public static Texture2D grayTexture => Builtin(ref gray, "UnityGrey", new Color(0.5f, 0.5f, 0.5f, 1));
         static Texture2D Builtin(ref Texture2D slot, string name, Color c)
         {
             if (!slot) { slot = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name, hideFlags = HideFlags.HideAndDontSave }; slot.Fill(c); }
@@ -574,8 +526,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { Readable(); if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = Store(color); }
-        public Color GetPixel(int x, int y) { Readable(); return pixels[Wrap(y, h) * w + Wrap(x, w)]; }
-        public Color GetPixelBilinear(float u, float v) { Readable(); return GetPixel((int)Math.Floor(u * w), (int)Math.Floor(v * h)); }
         public Color[] GetPixels() { Readable(); return (Color[])pixels.Clone(); }
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -652,7 +602,6 @@ namespace UnityEngine
 
         public static RenderTexture active { get => m_active ? m_active : null; set => m_active = value; }
         public bool Create() { if (pixels == null) pixels = new Color[Math.Max(0, w * h)]; return true; }
-        public bool IsCreated() => pixels != null;
         public void Release() => pixels = null;
         /// <summary>The render target's pixels (rows bottom-up); created on first use, as Unity does.</summary>
         internal Color[] Pixels { get { Create(); return pixels; } }
@@ -740,7 +689,7 @@ namespace UnityEngine
     // ---------------------------------------------------------------- GL and global settings
     public static class GL
     {
-        public const int LINES = 1, LINE_STRIP = 2, TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7;
+        public const int TRIANGLES = 4;
         public static bool sRGBWrite { get; set; }
         public static bool invertCulling { get; set; }
         static int matrixDepth, begun = -1;
@@ -754,15 +703,11 @@ namespace UnityEngine
         public static void PopMatrix() { if (matrixDepth == 0) Debug.LogError("Matrix stack empty: GL.PopMatrix without GL.PushMatrix"); else matrixDepth--; }
         public static void LoadPixelMatrix() { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
         public static void Begin(int mode) { if (begun >= 0) Debug.LogError("GL.Begin already called"); begun = mode; }
         public static void End() { begun = -1; }
         public static void Color(Color c) { }
         public static void TexCoord2(float x, float y) { }
-        public static void TexCoord(Vector3 v) { }
         public static void Vertex3(float x, float y, float z) { }
-        public static void Vertex(Vector3 v) { }
         internal static void Reset() { sRGBWrite = false; invertCulling = false; matrixDepth = 0; begun = -1; }
     }
 

@@ -1,12 +1,11 @@
 // Stand-in for UnityEngine (the engine): Transform (hierarchy, local/world position, rotation and scale) and
 // RectTransform (anchors, pivot, sizeDelta, anchoredPosition and the rect computed from the parent's rect).
 // World scale is the product of local scales (lossyScale), as Unity approximates it; no skew.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         Vector3 lpos;
         internal Quaternion lrot = Quaternion.identity;
@@ -19,7 +18,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => LocalPosition; set => LocalPosition = value; }
         public Quaternion localRotation { get => lrot; set => lrot = Quaternion.Normalize(value); }
         public Vector3 localScale { get => lscale; set => lscale = value; }
-        public Vector3 localEulerAngles { get => lrot.eulerAngles; set => lrot = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -52,7 +50,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, lscale.x), Div(v.y, lscale.y), Div(v.z, lscale.z));
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
@@ -63,7 +60,6 @@ namespace UnityEngine
             for (Transform t = this; t != null; t = t.m_parent) if (t == parent) return true;
             return false;
         }
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
