@@ -141,7 +141,7 @@ internal sealed class CinemaAmbientAudio
     }
     internal void Release(AudioSource source)
     {
-        if (source == null) return;
+        if ((object)source == null) return;
         if (!originalMute.TryGetValue(source, out var old)) return;
         // If something else has unmuted the source since, it is left as is.
         if (source && source.mute) source.mute = old;

@@ -36,9 +36,6 @@ namespace WhiteKnuckle.Cinema
             else
             {
                 Restore();
-                // Put a current floor back as well.
-                var current = DEN_DeathFloor.instance;
-                if (current != null) current.SetActive(true);
             }
             p.Status = value ? Loc.Text("Подъём жижи и стены отключены. Выбор сохранён.", "Rising goo and goo walls disabled. Choice saved.")
                 : Loc.Text("Подъём жижи и стены снова работают по правилам уровня.", "Rising goo and goo walls are back under level control.");

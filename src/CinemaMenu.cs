@@ -621,7 +621,7 @@ namespace WhiteKnuckle.Cinema {
         internal void DisposeTheme() {
             thumbnails.Clear(); ClearGloveArt(); DisposeBranding();
             foreach (Texture2D t in new[] { themeNormal, themeHover, themeActive, themeField }) if (t != null) UnityEngine.Object.Destroy(t);
-            themeNormal = themeHover = themeActive = themeField = null; label = null;
+            themeNormal = themeHover = themeActive = themeField = null; label = null; pickerButton = null;
         }
         void PortraitPage() {
             var handIds = p.Portrait;
@@ -721,9 +721,6 @@ namespace WhiteKnuckle.Cinema {
             // mouse-up path.
             if (SliderPreview && (!Application.isFocused || !GUI.enabled || GUIUtility.hotControl != previewHotControl)) ClearSliderPreview();
             previewSeen = false;
-            // While a slider preview is active, mouse-drag events are consumed here, before the
-            // page below is laid out.
-            if (SliderPreview && Event.current.type == EventType.MouseDrag) Event.current.Use();
         }
         /// <summary>
         /// The preview also ends if the previewed slider was not drawn in this pass, for example

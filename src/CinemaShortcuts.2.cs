@@ -17,7 +17,7 @@ namespace WhiteKnuckle.Cinema
         internal static bool Pressed(KeyboardShortcut shortcut, Func<KeyCode, bool> pressed, Func<KeyCode, bool> current)
         {
             if (shortcut.MainKey == KeyCode.None || !pressed(shortcut.MainKey)) return false;
-            int required = 0;
+            int required = Group(shortcut.MainKey);
             foreach (var modifier in shortcut.Modifiers)
             {
                 int group = Group(modifier);

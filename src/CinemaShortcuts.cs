@@ -58,7 +58,7 @@ namespace WhiteKnuckle.Cinema
                                      Func<KeyCode, bool> current)
         {
             if (shortcut.MainKey == KeyCode.None || !pressed(shortcut.MainKey)) return false;
-            int required = 0;
+            int required = Group(shortcut.MainKey);
             foreach (KeyCode key in shortcut.Modifiers)
             {
                 int group = Group(key);

@@ -326,8 +326,9 @@ namespace UnityEngine
     /// <summary>
     /// The host's side of IMGUI. Controls is the last frame's screen (the Repaint pass). Click/Type/Slide
     /// queue one action for the next frame; it acts in an input pass run between Layout and Repaint
-    /// (MouseUp for buttons and toggles, KeyDown for text fields, MouseDown for sliders, after which the
-    /// mouse is released). Numbers n are 1-based per kind, as in Dump() and Controls[i].Index.
+    /// (MouseUp for buttons and toggles, KeyDown for text fields, MouseDown for sliders, or MouseDrag while
+    /// a slider keeps hotControl; the mouse is then released unless the host holds Mouse0).
+    /// Numbers n are 1-based per kind, as in Dump() and Controls[i].Index.
     /// Recorded rects are in screen pixels: group/area offsets and GUI.matrix (scale and translation) applied.
     /// </summary>
     public static class GuiHost
@@ -340,7 +341,6 @@ namespace UnityEngine
         static readonly List<Vector2> offsets = new List<Vector2>();
         static Pending pending;
         static bool inputPass;
-        static int controlIds;
         internal static GuiLayoutEngine Layout = new GuiLayoutEngine();
         internal static GUISkin DefaultSkin { get { if (defaultSkin == null) defaultSkin = new GUISkin { name = "GameSkin", hideFlags = HideFlags.HideAndDontSave }; return defaultSkin; } }
         static GUISkin defaultSkin;
@@ -406,8 +406,8 @@ namespace UnityEngine
             Pass(EventType.Layout, null, onGui);
             if (act != null)
             {
-                Pass(act.kind == "field" ? EventType.KeyDown : act.kind == "slider" ? EventType.MouseDown : EventType.MouseUp, act, onGui);
-                GUIUtility.hotControl = 0; // the mouse goes up again after the click or drag
+                Pass(act.kind == "field" ? EventType.KeyDown : act.kind != "slider" ? EventType.MouseUp : GUIUtility.hotControl != 0 ? EventType.MouseDrag : EventType.MouseDown, act, onGui);
+                if (!Input.GetMouseButton(0)) GUIUtility.hotControl = 0; // the mouse goes up again after the click or drag
             }
             Pass(EventType.Repaint, null, onGui);
             last = pass.ToArray();
@@ -416,7 +416,7 @@ namespace UnityEngine
 
         static void Pass(EventType type, Pending act, Action<EventType> onGui)
         {
-            pass = new List<GuiControl>(); counters.Clear(); offsets.Clear(); controlIds = 0;
+            pass = new List<GuiControl>(); counters.Clear(); offsets.Clear();
             GUI.ResetState(); Layout.BeginPass(type == EventType.Layout);
             inputPass = act != null; pending = act;
             var e = new Event { type = type, button = 0, screenMousePosition = act != null ? act.at : MousePosition };
@@ -456,13 +456,13 @@ namespace UnityEngine
 
         internal static Hit Record(string kind, string text, string value, Rect local)
         {
-            counters.TryGetValue(kind, out int n); counters[kind] = ++n; controlIds++;
+            counters.TryGetValue(kind, out int n); counters[kind] = ++n;
             Vector2 a = ToScreen(new Vector2(local.x, local.y)), b = ToScreen(new Vector2(local.xMax, local.yMax));
             var control = new GuiControl { Kind = kind, Index = n, Text = text ?? "", Value = value, Rect = new Rect(a.x, a.y, b.x - a.x, b.y - a.y), Enabled = GUI.enabled, Color = GUI.color };
             pass.Add(control);
             var hit = new Hit();
             Pending act = pending;
-            if (inputPass && act != null && act.kind == kind && act.index == n && GUI.enabled && (act.text == null || act.text == control.Text))
+            if (inputPass && act != null && act.kind == kind && act.index == n && GUI.enabled && Event.current.type != EventType.Used && (act.text == null || act.text == control.Text))
             {
                 pending = null; hit.acts = true; hit.typed = act.typed; hit.value = act.value;
                 GUI.changed = true; Event.current.Use();
@@ -476,7 +476,7 @@ namespace UnityEngine
             Hit hit = Record("slider", "", value.ToString("0.###", CultureInfo.InvariantCulture), local);
             GuiControl c = pass[pass.Count - 1]; c.Min = left; c.Max = right;
             if (!hit.acts) return value;
-            GUIUtility.hotControl = 1000 + controlIds; // the slider grabs the mouse on MouseDown, as in Unity
+            GUIUtility.hotControl = 1000 + c.Index; // the slider grabs the mouse on MouseDown, as in Unity, under an id that counts sliders only
             return Math.Max(lo, Math.Min(hi, hit.value));
         }
     }

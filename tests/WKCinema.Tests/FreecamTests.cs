@@ -63,6 +63,7 @@ namespace WKCinema.Tests
             Press(KeyCode.F3);
             Engine.Frame();
             Fly(KeyCode.W, 30);
+            Engine.SetMouseDelta(40f, 0f); Engine.Frames(30);
             Press(KeyCode.F11);
             Click("Reset camera to player");
             Assert.Equal("Freecam returned to the player. Saved view reset.", Status);

@@ -121,6 +121,19 @@ namespace WKCinema.Tests
             Assert.False(Shows("Camera scale, ×: 1"));
         }
 
+        [Fact]
+        public void DraggingASliderHidesTheMenuAndTheValueFollows()
+        {
+            StartRun(); Press(KeyCode.F3); Press(KeyCode.F11);
+            Engine.Hold(KeyCode.Mouse0);
+            Assert.True(GuiHost.Slide(1, 10f)); Engine.Frame();
+            Assert.True(GuiHost.Slide(1, 20f)); Engine.Frame();
+            Assert.Equal(20f, CameraTools.ReadNative("speed"));
+            Assert.Equal(0f, GuiHost.Controls.First(c => c.Text == "Apply").Color.a);
+            Engine.Release(KeyCode.Mouse0); Engine.Frame();
+            Assert.Equal(1f, GuiHost.Controls.First(c => c.Text == "Apply").Color.a);
+        }
+
         /// <summary>Clicks the key button in the row of the named action on the Settings page.</summary>
         void ClickKey(string action)
         {

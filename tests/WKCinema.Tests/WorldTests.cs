@@ -175,6 +175,10 @@ namespace WKCinema.Tests
             Assert.Equal(data.height, floor.transform.position.y);
             Page("General"); Click(" No goo");
             Assert.True(floor.IsActive());
+            Click(" No goo");
+            floor.LoadDataFromSave(new DEN_DeathFloor.SaveData { active = false, height = data.height }); Engine.Frames(2);
+            Click(" No goo");
+            Assert.False(floor.IsActive());
         }
 
         [Fact]
