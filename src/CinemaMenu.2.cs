@@ -302,7 +302,7 @@ namespace WhiteKnuckle.Cinema
                     else w.ApplyHeight(command, true);
                 });
             });
-            Row(() => { Btn(Loc.Text("Взять текущую высоту", "Use current height"), () => { inputs["worldHeight"] = Format(w.CurrentHeight); w.ApplyHeight(inputs["worldHeight"], w.HeightLocked.Value); });
+            Row(() => { Btn(Loc.Text("Взять текущую высоту", "Use current height"), () => { if (!w.Ready()) return; inputs["worldHeight"] = Format(w.CurrentHeight); w.ApplyHeight(inputs["worldHeight"], w.HeightLocked.Value); });
                 string command = inputs["worldHeight"]; Btn(Loc.Text("Применить высоту", "Apply height"), () => w.ApplyHeight(command, w.HeightLocked.Value)); });
             GUILayout.Label(Loc.Text("Сейчас: ", "Current: ") + w.CurrentHeight.ToString("0.00") + Loc.Text(" м. ", " m. ") + w.PlaceName, label);
             Btn(Loc.Text("Запомнить это место и закрепить оба замка", "Save this location and lock both settings"), () => { if (w.Capture(true)) { inputs["worldSeed"] = w.Seed.Value.ToString(CultureInfo.InvariantCulture); inputs["worldHeight"] = Format(w.Height.Value); } });

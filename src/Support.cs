@@ -107,7 +107,7 @@ namespace WhiteKnuckle.Cinema
             p.Status = locked ? Loc.Text("Высота закреплена. Возврат при новом забеге; для точного места закрепи также сид.", "Height locked. Return on a new run; also lock the seed to reuse an exact location.") : Loc.Text("Автовозврат выключен. Высота и сохранённое место оставлены.", "Automatic return disabled. Height and saved location retained.");
             return true;
         }
-        private bool Ready() { return WorldLoader.instance != null && CL_GameManager.gMan != null && WorldLoader.initialized && WorldLoader.isLoaded && !CL_GameManager.IsLoading() && ENT_Player.playerObject != null; }
+        internal bool Ready() { return WorldLoader.instance != null && CL_GameManager.gMan != null && WorldLoader.initialized && WorldLoader.isLoaded && !CL_GameManager.IsLoading() && ENT_Player.playerObject != null; }
         internal bool Capture(bool lockBoth)
         {
             if (!Ready()) { p.Status = Loc.Text("Дождись загрузки забега, затем запомни место.", "Wait for the run to load, then save the location."); return false; }

@@ -68,7 +68,9 @@ namespace WKCinema.Tests
             Press(KeyCode.F3);
             Vector3 camera = CL_GameManager.gMan.GetCorrectedPosition(CameraTools.FreeCamera.transform.position);
             Page("World and tools"); Click("Save this location");
-            Rerun(); Settle();
+            StandInGame.Leave(); Engine.Frame();
+            Page("World and tools"); Click("Use current height"); Press(KeyCode.F11);
+            StartRun(); Settle();
             Assert.Equal(200f, Height, 2);
             Assert.Equal(30f, Player.GetCurrentPlayerRotation().y, 2);
             Assert.True(Vector3.Distance(camera, CL_GameManager.gMan.GetCorrectedPosition(CameraTools.FreeCamera.transform.position)) < 0.01f);
