@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 using WhiteKnuckle.Cinema;
@@ -50,6 +51,19 @@ namespace WKCinema.Tests
             Engine.Frames(2);
         }
         protected void Type(int field, string text) { Assert.True(GuiHost.Type(field, text)); Engine.Frame(); }
+        /// <summary>
+        /// Clicks the button nearest the label with that text, the last one drawn before it or the
+        /// first one after it, for buttons that carry no text of their own to find them by.
+        /// </summary>
+        protected void ClickButtonBy(string label, bool before)
+        {
+            var controls = GuiHost.Controls.ToList();
+            int at = controls.FindIndex(c => c.Kind == "label" && c.Text == label);
+            Assert.True(at >= 0, label + "\n" + GuiHost.Dump());
+            GuiControl button = before ? controls.Take(at).Last(c => c.Kind == "button") : controls.Skip(at).First(c => c.Kind == "button");
+            Assert.True(GuiHost.Click("button", button.Index));
+            Engine.Frames(2);
+        }
 
         public void Dispose()
         {

@@ -135,15 +135,7 @@ namespace WKCinema.Tests
         }
 
         /// <summary>Clicks the key button in the row of the named action on the Settings page.</summary>
-        void ClickKey(string action)
-        {
-            var controls = GuiHost.Controls.ToList();
-            int row = controls.FindIndex(c => c.Kind == "label" && c.Text == action);
-            Assert.True(row >= 0, action + "\n" + GuiHost.Dump());
-            GuiControl key = controls.Skip(row).First(c => c.Kind == "button");
-            Assert.True(GuiHost.Click("button", key.Index));
-            Engine.Frames(2);
-        }
+        void ClickKey(string action) => ClickButtonBy(action, false);
 
         [Fact]
         public void RebindingSavesShowsRefusesADuplicateAndTheHotkeyActs()

@@ -24,15 +24,7 @@ namespace WKCinema.Tests
         }
 
         /// <summary>Clicks the card (an empty button) drawn just above the label with that name.</summary>
-        void Card(string name)
-        {
-            var controls = GuiHost.Controls.ToList();
-            int at = controls.FindIndex(c => c.Kind == "label" && c.Text == name);
-            Assert.True(at >= 0, name + "\n" + GuiHost.Dump());
-            var card = controls.Take(at).Last(c => c.Kind == "button");
-            Assert.True(GuiHost.Click("button", card.Index));
-            Engine.Frames(2);
-        }
+        void Card(string name) => ClickButtonBy(name, true);
 
         [Fact]
         public void InventoryGivesAnItemAndClearsAfterAsking()
