@@ -123,7 +123,7 @@ internal sealed class CinemaAmbientAudio
         var group = source.outputAudioMixerGroup;
         var manager = AudioManager.instance;
         // Mixer groups count only on the game's own mixer, with exact, case-sensitive names.
-        if (group == null || manager == null || (Object)group.audioMixer != (Object)manager.mixer) return false;
+        if (group == null || manager == null || group.audioMixer != manager.mixer) return false;
         return group.name == "Radio" || group.name == "Announcer" || group.name == "Ambience";
     }
     internal void SyncSource(AudioSource source)

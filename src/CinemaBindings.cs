@@ -66,7 +66,7 @@ internal sealed class CinemaBindings {
   // for another key.
   target.Entry.Value=value;p.Config.Save();Capturing=null;wheelCandidate=null;p.Status=Loc.Text("{0}: {1}","{0}: {1}",target.Name,target.Wheel?DisplayWheel(value):Display(value));return true;
  }
- internal static string Display(KeyboardShortcut value){return value.MainKey==KeyCode.None?(string)Loc.Text("Не назначено","Unassigned"):value.ToString();}
+ internal static string Display(KeyboardShortcut value){return value.MainKey==KeyCode.None?Loc.Text("Не назначено","Unassigned"):value.ToString();}
  internal static string DisplayWheel(KeyboardShortcut value){return value.MainKey!=KeyCode.None?Display(value)+(string)Loc.Text(" + колёсико"," + wheel"):Display(value);}
  internal void CaptureTick(){
   // Losing focus cancels capture, so keys pressed in another window are not bound. Escape is

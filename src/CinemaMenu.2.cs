@@ -46,7 +46,7 @@ namespace WhiteKnuckle.Cinema
                 return;
             }
             manager = CL_GameManager.gMan;
-            scene = (int)SceneManager.GetActiveScene().handle;
+            scene = SceneManager.GetActiveScene().handle;
             oldShowCursor = CL_GameManager.showCursor;
             oldLock = Cursor.lockState;
             ownsPause = false; hidPauseMenu = false;
@@ -94,7 +94,7 @@ namespace WhiteKnuckle.Cinema
             // The menu closes without resuming when the scene has been replaced, since the stored
             // manager and cursor state belong to the old scene. It also closes when the game was
             // unpaused by something else while the menu was open.
-            if (scene != (int)SceneManager.GetActiveScene().handle || pauseContext && manager != null && !manager.isPaused)
+            if (scene != SceneManager.GetActiveScene().handle || pauseContext && manager != null && !manager.isPaused)
             {
                 Close(false); return;
             }
@@ -113,7 +113,7 @@ namespace WhiteKnuckle.Cinema
             p.BlockCameraFrame = true;
             // Pause and cursor state are restored only when the scene is still the one the menu
             // was opened in, because the saved manager refers to that scene.
-            if (scene == (int)SceneManager.GetActiveScene().handle)
+            if (scene == SceneManager.GetActiveScene().handle)
             {
                 // The manager is checked against the current gMan so a manager that has since been
                 // replaced is never unpaused or edited.

@@ -799,7 +799,7 @@ namespace WhiteKnuckle.Cinema {
             // The menu does not open while the game manager is loading.
             if (Visible || CL_GameManager.gMan != null && CL_GameManager.IsLoading()) return;
             if (CompanionMenus.AnyOpen) { p.Status = Loc.Text("Сначала закрой открытое меню другого мода.", "Close the other mod's menu first."); return; }
-            manager = CL_GameManager.gMan; scene = (int)SceneManager.GetActiveScene().handle;
+            manager = CL_GameManager.gMan; scene = SceneManager.GetActiveScene().handle;
             oldShowCursor = CL_GameManager.showCursor; oldLock = Cursor.lockState;
             ownsPause = false; hidPauseMenu = false; pauseContext = CL_GameManager.IsInGame() && manager != null;
             if (pauseContext) {
@@ -826,7 +826,7 @@ namespace WhiteKnuckle.Cinema {
             if (!Application.isFocused || !Input.GetMouseButton(0)) ClearSliderPreview();
             // A scene change, or the game being unpaused by something else, closes the menu
             // without trying to resume.
-            if (scene != (int)SceneManager.GetActiveScene().handle || pauseContext && manager != null && !manager.isPaused) { Close(false); return; }
+            if (scene != SceneManager.GetActiveScene().handle || pauseContext && manager != null && !manager.isPaused) { Close(false); return; }
             if (Input.GetKeyDown(KeyCode.Escape) && p.Bindings.Capturing == null) {
                 // Escape is ignored while a key is being captured. In the light picker it only
                 // returns to the settings page.
@@ -839,7 +839,7 @@ namespace WhiteKnuckle.Cinema {
             Visible = false; p.Bindings.Cancel(false); p.BlockCameraFrame = true;
             // State is restored only in the scene where the menu opened. After a scene change the
             // saved manager and cursor state no longer apply.
-            if (scene == (int)SceneManager.GetActiveScene().handle) {
+            if (scene == SceneManager.GetActiveScene().handle) {
                 if (pauseContext && manager != null && manager == CL_GameManager.gMan) {
                     // The game is unpaused only if this menu paused it and a resume was requested.
                     // Otherwise a pause menu it hid is shown again.

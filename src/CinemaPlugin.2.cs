@@ -87,7 +87,7 @@ namespace WhiteKnuckle.Cinema
             Menu = new CinemaMenu(this);
             Session = new WorldSession(this);
             // Remembered so Update can spot a level change by a different scene handle.
-            scene = (int)SceneManager.GetActiveScene().handle;
+            scene = SceneManager.GetActiveScene().handle;
             // Set last so Update, LateUpdate and OnEnable do nothing if Awake threw partway
             // through.
             initialized = true;
@@ -130,7 +130,7 @@ namespace WhiteKnuckle.Cinema
             BlockCameraFrame = false;
             Guard(() =>
             {
-                var current = (int)SceneManager.GetActiveScene().handle;
+                var current = SceneManager.GetActiveScene().handle;
                 // Points from the previous level would be meaningless in the new one, so the whole
                 // session is reset on a scene change.
                 if (scene != current) { Menu.Close(false); ResetSession(); scene = current; Status = Loc.Text("Новый уровень: точки камеры очищены.", "New level: camera points cleared."); }

@@ -397,7 +397,7 @@ namespace WhiteKnuckle.Cinema
             // 0.5625 is 9/16 divided by the screen aspect. 1920x1080 gives 0.5625 / 1.778 ≈ 0.316.
             // Screens already 9:16 or narrower give 1 or more and are left alone.
             float scale = Mathf.Min(1f, 0.5625f / (
-                (float)Screen.width / (float)Screen.height));
+                (float)Screen.width / Screen.height));
             if (scale >= 1f || scale <= 0f) return;
             try
             {

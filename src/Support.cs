@@ -34,7 +34,7 @@ namespace WhiteKnuckle.Cinema
         /// </summary>
         internal int CurrentSeed { get { return WorldLoader.instance != null ? WorldLoader.instance.startingSeed : Seed.Value; } }
         internal float CurrentHeight { get { return CL_GameManager.gMan != null ? CL_GameManager.gMan.GetPlayerCorrectedHeight() : 0f; } }
-        internal string PlaceName { get { return !anchorValid.Value ? (string)Loc.Text("Только высота — место ещё не сохранено", "Height only — no saved location yet") : anchorLevel.Value; } }
+        internal string PlaceName { get { return !anchorValid.Value ? Loc.Text("Только высота — место ещё не сохранено", "Height only — no saved location yet") : anchorLevel.Value; } }
 
         internal WorldSession(CinemaPlugin plugin)
         {

@@ -625,7 +625,7 @@ namespace WhiteKnuckle.Cinema
             // = 0, which is the third point. At progress 1, distance is 4, first is capped at 3
             // and t = 1, which is the last point.
             double distance = CameraMath.Smooth(progress) * (Count - 1);
-            int first = (int)Math.Min(Count - 2, (int)distance);
+            int first = Math.Min(Count - 2, (int)distance);
             float t = (float)(distance - first);
             // At the ends, the missing neighbour repeats the endpoint.
             CameraMark a = marks[Math.Max(0, first - 1)], b = marks[first], c = marks[first + 1], d = marks[Math.Min(Count - 1, first + 2)];
