@@ -407,7 +407,7 @@ namespace WhiteKnuckle.Cinema {
             // applies.
             if (!freecam) { bool v = GUILayout.Toggle(lens.PlayerOverride.Value, Loc.Text(" Своя настройка FOV игрока", " Override player FOV"), toggle); if (v != lens.PlayerOverride.Value) { lens.SetPlayerOverride(v); inputs.Remove("playerFov"); } }
             LiveNumber(freecam ? "fov" : "playerFov", Loc.Text("Угол обзора, °", "Field of view, °"), freecam ? lens.FreeBase : lens.PlayerBase, 10f, 140f, 140f, v => { if (freecam) lens.SetFreeFov(v); else lens.SetPlayerFov(v); });
-            LiveNumber(freecam ? "freeZoom" : "playerZoom", Loc.Text("Приближение к центру, ×", "Centered zoom, ×"), lens.CurrentZoom(freecam), 1f, 100f, 100f, v => { if (freecam) lens.SetFreeZoom(v); else lens.SetPlayerZoom(v); });
+            LiveNumber(freecam ? "freeZoom" : "playerZoom", Loc.Text("Приближение к центру, ×", "Centered zoom, ×"), lens.CurrentZoom(freecam), 1f, CinemaLens.MaxZoom, CinemaLens.MaxZoom, v => { if (freecam) lens.SetFreeZoom(v); else lens.SetPlayerZoom(v); });
             float currentBase = freecam ? lens.FreeBase : lens.PlayerBase; GUILayout.Label(Loc.Text("Сейчас: ×{0:0.##} · итоговый FOV: {1:0.##}°.", "Current: ×{0:0.##} · effective FOV: {1:0.##}°.", lens.CurrentZoom(freecam), CinemaLens.Effective(currentBase, lens.CurrentZoom(freecam))), label);
             Btn(Loc.Text("Зум ×1 · ", "Zoom ×1 · ") + CinemaBindings.Display(p.Bindings.ZoomResetKey.Value), () => { lens.ResetZoom(freecam); inputs.Remove(freecam ? "freeZoom" : "playerZoom"); });
             GUILayout.Label(Loc.Text("Мгновенный сброс увеличения. Выбранный FOV и параметры динамического зума сохраняются.", "Instantly reset magnification. Keep the chosen FOV and dynamic zoom preset."), label);
@@ -432,9 +432,9 @@ namespace WhiteKnuckle.Cinema {
         void DynamicZoomControls(bool freecam) {
             CinemaLens lens = p.Lenses; ZoomMotion motion = lens.Move(freecam); string id = freecam ? "freeMove." : "playerMove.";
             GUILayout.Space(12f); GUILayout.Label(Loc.Text("Динамический зум", "Dynamic zoom"), heading);
-            LiveNumber(id + "start", Loc.Text("Начальное приближение, ×", "Start zoom, ×"), motion.Start.Value, 1f, 100f, 100f, v => lens.SetMoveSetting(freecam, motion.Start, v));
-            LiveNumber(id + "end", Loc.Text("Конечное приближение, ×", "End zoom, ×"), motion.End.Value, 1f, 100f, 100f, v => lens.SetMoveSetting(freecam, motion.End, v));
-            LiveNumber(id + "speed", Loc.Text("Скорость приближения, ×/с", "Zoom speed, ×/s"), motion.Speed.Value, .05f, 100f, 100f, v => lens.SetMoveSetting(freecam, motion.Speed, v));
+            LiveNumber(id + "start", Loc.Text("Начальное приближение, ×", "Start zoom, ×"), motion.Start.Value, 1f, CinemaLens.MaxZoom, CinemaLens.MaxZoom, v => lens.SetMoveSetting(freecam, motion.Start, v));
+            LiveNumber(id + "end", Loc.Text("Конечное приближение, ×", "End zoom, ×"), motion.End.Value, 1f, CinemaLens.MaxZoom, CinemaLens.MaxZoom, v => lens.SetMoveSetting(freecam, motion.End, v));
+            LiveNumber(id + "speed", Loc.Text("Скорость приближения, ×/с", "Zoom speed, ×/s"), motion.Speed.Value, .05f, CinemaLens.MaxZoomSpeed, CinemaLens.MaxZoomSpeed, v => lens.SetMoveSetting(freecam, motion.Speed, v));
             GUILayout.Label(Loc.Text("×{0:0.##} → ×{1:0.##} за {2:0.##} с. Конец меньше начала — плавное отдаление.", "×{0:0.##} → ×{1:0.##} in {2:0.##} s. A lower end value smoothly zooms out.", motion.Start.Value, motion.End.Value, motion.Duration), label);
             Btn(Loc.Text("Взять текущий зум как начало", "Use current zoom as start"), () => { lens.SetMoveSetting(freecam, motion.Start, lens.CurrentZoom(freecam)); inputs.Remove(id + "start"); });
             bool canStart = lens.CanStartZoom(freecam); bool wasEnabled = GUI.enabled;
@@ -500,7 +500,7 @@ namespace WhiteKnuckle.Cinema {
             BlackoutControls();
             if (sceneLightPage) { SceneLightsPage(); return; }
             var rig = p.Lights;
-            GUILayout.Label(Loc.Text("Свет для съёмки · {0}/{1}", "Filming lights · {0}/{1}", rig.Items.Count, 16), heading);
+            GUILayout.Label(Loc.Text("Свет для съёмки · {0}/{1}", "Filming lights · {0}/{1}", rig.Items.Count, CinemaLights.Maximum), heading);
             Row(() => { Btn(Loc.Text("Поставить свет здесь", "Place light here"), rig.AddHere); Btn(Loc.Text("Поставить софит здесь", "Place spotlight here"), rig.AddSpotHere); Btn(Loc.Text("Посмотреть в игре", "View in game"), () => Close(true)); });
             GUILayout.Label(Loc.Text("Источник появляется в позиции глаз игрока или фрикама. Обычный свет светит во все стороны, софит — туда, куда ты смотришь в момент установки. Затем он остаётся на месте. Видимой лампы нет.", "The source appears at the player eyes or freecam. A normal light shines in all directions; a spotlight points where you look when placing it, then stays in place. There is no visible lamp."), label);
             Help(Loc.Text("Расстановка и параметры света сохраняются автоматически для этого мира. Для возврата к той же сцене закрепи сид и место во вкладке «Мир и место».", "Placed lights and their settings are saved automatically for this world. Lock the seed and location in World and location to return to the same scene."));
@@ -884,7 +884,7 @@ namespace WhiteKnuckle.Cinema {
                 GUI.enabled = wasEnabled && !SliderPreview;
                 GUILayout.BeginArea(new Rect(left + 16f, top + 22f, 208f, 730f));
                 GUILayout.Label("WK CINEMA", heading); GUILayout.Space(22f);
-                Tab(Loc.Text("Основное", "General"), 0); Tab(Loc.Text("Камера", "Camera"), 7); Tab(Loc.Text("Съёмка", "Recording"), 1); Tab(Loc.Text("Свет и окружение", "Light and ambience"), 5); Tab(Loc.Text("Мир и инструменты", "World and tools"), 3); Tab(Loc.Text("Инвентарь", "Inventory"), 8); Tab(Loc.Text("Перчатки", "Gloves"), GlovesTab); Tab(Loc.Text("Молоты", "Hammers"), HammersTab); Tab(Loc.Text("Настройки", "Settings"), 6);
+                Tab(Loc.Text("Основное", "General"), 0); Tab(Loc.Text("Камера", "Camera"), 7); Tab(Loc.Text("Съёмка", "Recording"), 1); Tab(Loc.Text("Свет и окружение", "Light and ambience"), 5); Tab(Loc.Text("Мир и инструменты", "World and tools"), 3); Tab(Loc.Text("Инвентарь", "Inventory"), InventoryTab); Tab(Loc.Text("Перчатки", "Gloves"), GlovesTab); Tab(Loc.Text("Молоты", "Hammers"), HammersTab); Tab(Loc.Text("Настройки", "Settings"), 6);
                 GUILayout.Space(22f); showHelp = GUILayout.Toggle(showHelp, Loc.Text(" Подсказки", " Help"), toggle);
                 GUILayout.EndArea();
                 ChannelButton(left, top);

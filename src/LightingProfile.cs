@@ -20,7 +20,7 @@ internal sealed class LightingProfile
     {
         // At most 16 Cinema lights and 4096 level lights, and the profile must belong to the
         // expected world.
-        if(schema!=1||world!=expected||cinema==null||level==null||cinema.Count>16||level.Count>4096)
+        if(schema!=1||world!=expected||cinema==null||level==null||cinema.Count>CinemaLights.Maximum||level.Count>4096)
             throw new InvalidDataException("Unsupported or mismatched lighting profile.");
         var ids=new HashSet<string>(StringComparer.Ordinal);
         foreach(var light in cinema)
@@ -54,8 +54,7 @@ internal sealed class LightingProfile
     {
         // A missing file yields an empty profile for the world rather than an error.
         if(!File.Exists(file))return new LightingProfile{world=world};
-        var info=new FileInfo(file);
-        if(info.Length>4L*1024*1024)throw new InvalidDataException("Lighting profile is too large.");
+        if(new FileInfo(file).Length>4L*1024*1024)throw new InvalidDataException("Lighting profile is too large.");
         var loaded=JsonUtility.FromJson<LightingProfile>(File.ReadAllText(file,Encoding.UTF8));
         if(loaded==null)throw new InvalidDataException("Empty lighting profile.");
         loaded.Validate(world);
