@@ -129,13 +129,13 @@ namespace WhiteKnuckle.Cinema
             // Without this early return, every live scan would list every lamp in the scene every
             // two seconds.
             if (pending.Count == 0) return;
-            foreach (CL_Lamp il in UnityEngine.Object.FindObjectsByType<CL_Lamp>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            foreach (CL_Lamp lamp in UnityEngine.Object.FindObjectsByType<CL_Lamp>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                if (!p.SceneLights.Eligible(il)) continue;
+                if (!p.SceneLights.Eligible(lamp)) continue;
                 // A lamp is taken only if both its anchor and its position match the saved entry.
                 // An anchor match alone does not restore an override.
-                SavedLevelLight key = LightingAnchor.Capture(il), light; if (key == null || !pending.TryGetValue(key.anchor, out light) || !LightingAnchor.SamePosition(light, key)) continue;
-                p.SceneLights.RestoreOverride(il, light.enabled, light.brightness, light.allowInBlackout); this.bound[light.anchor] = il; pending.Remove(light.anchor);
+                SavedLevelLight key = LightingAnchor.Capture(lamp), light; if (key == null || !pending.TryGetValue(key.anchor, out light) || !LightingAnchor.SamePosition(light, key)) continue;
+                p.SceneLights.RestoreOverride(lamp, light.enabled, light.brightness, light.allowInBlackout); this.bound[light.anchor] = lamp; pending.Remove(light.anchor);
             }
             // Anchors still unmatched here belong to sections that are not loaded yet. The status
             // text shows this count.
@@ -184,8 +184,8 @@ namespace WhiteKnuckle.Cinema
             foreach (CinemaLight l in lights)
             {
                 if (!l.Alive) continue;
-                Vector3 p = CL_GameManager.gMan.GetCorrectedPosition(l.Position), rotation = l.Root.transform.rotation.eulerAngles;
-                result.Add(new SavedCinemaLight { id = l.PersistentId, x = p.x, y = p.y, z = p.z, yaw = rotation.y, pitch = rotation.x, roll = rotation.z, intensity = l.Source.intensity, range = l.Source.range, red = l.Tint.r, green = l.Tint.g, blue = l.Tint.b, angle = l.ConeAngle, temperature = l.Temperature, useTemperature = l.UseTemperature, enabled = l.Source.enabled, spot = l.Spotlight });
+                Vector3 position = CL_GameManager.gMan.GetCorrectedPosition(l.Position), rotation = l.Root.transform.rotation.eulerAngles;
+                result.Add(new SavedCinemaLight { id = l.PersistentId, x = position.x, y = position.y, z = position.z, yaw = rotation.y, pitch = rotation.x, roll = rotation.z, intensity = l.Source.intensity, range = l.Source.range, red = l.Tint.r, green = l.Tint.g, blue = l.Tint.b, angle = l.ConeAngle, temperature = l.Temperature, useTemperature = l.UseTemperature, enabled = l.Source.enabled, spot = l.Spotlight });
             }
             return result;
         }

@@ -29,24 +29,24 @@ sealed class CinemaBlackout{
   Dictionary<Renderer,Surface> old=new Dictionary<Renderer,Surface>();
   // A renderer whose shared material array is unchanged keeps its earlier Surface and slots.
   // Others are rebuilt.
-  foreach(Surface frame in surfaces)if(frame.Renderer!=null)old[frame.Renderer]=frame;
+  foreach(Surface surface in surfaces)if(surface.Renderer!=null)old[surface.Renderer]=surface;
   surfaces.Clear();unityLights.Clear();
   foreach(Renderer renderer in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsInactive.Include,FindObjectsSortMode.None)){
    // Inactive objects are included because ApplySurface checks activity on every frame. Renderers
    // under a Canvas are left lit.
    if(renderer==null||!renderer.gameObject.scene.IsValid()||!renderer.gameObject.scene.isLoaded||renderer.GetComponentInParent<Canvas>(true)!=null)continue;
-   Material[] materials=renderer.sharedMaterials;Surface frame;
-   if(old.TryGetValue(renderer,out frame)&&SameMaterials(frame.Materials,materials)){surfaces.Add(frame);continue;}
-   frame=new Surface{Renderer=renderer,Materials=materials};
+   Material[] materials=renderer.sharedMaterials;Surface surface;
+   if(old.TryGetValue(renderer,out surface)&&SameMaterials(surface.Materials,materials)){surfaces.Add(surface);continue;}
+   surface=new Surface{Renderer=renderer,Materials=materials};
    for(int i=0;i<materials.Length;i++){
     Material material=materials[i];if(material==null||material.shader==null)continue;
     BlackoutMaterialRule[] matching;
     // The rule list, even an empty one, is cached per shader, so each shader is examined once.
     if(!rules.TryGetValue(material.shader,out matching)){matching=BlackoutMaterialRule.For(material.shader);rules[material.shader]=matching;}
     if(matching.Length==0)continue;
-    frame.Slots.Add(new Slot{Index=i,Material=material,Rules=matching});
+    surface.Slots.Add(new Slot{Index=i,Material=material,Rules=matching});
    }
-   surfaces.Add(frame);
+   surfaces.Add(surface);
   }
   foreach(Light light in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsInactive.Include,FindObjectsSortMode.None))
    if(light!=null&&light.gameObject.scene.IsValid()&&light.gameObject.scene.isLoaded)unityLights.Add(light);
@@ -65,7 +65,7 @@ sealed class CinemaBlackout{
    SaveAmbient();
    // Only lights that were enabled are recorded, so Restore re-enables only those.
    foreach(Light light in unityLights)if(light!=null&&light.enabled){disabledLights.Add(light);light.enabled=false;}
-   foreach(Surface frame in surfaces)ApplySurface(frame);
+   foreach(Surface surface in surfaces)ApplySurface(surface);
    globals.Apply();
   }catch(Exception error){
    Restore();p.LogLighting("Blackout render failed; restored lighting: "+error);
@@ -89,11 +89,11 @@ sealed class CinemaBlackout{
    LightmapSettings.lightmaps=darkMaps;
   }
  }
- void ApplySurface(Surface frame){
-  Renderer renderer=frame.Renderer;if(renderer==null||!renderer.enabled||!renderer.gameObject.activeInHierarchy)return;
-  frame.LightProbes=renderer.lightProbeUsage;frame.ReflectionProbes=renderer.reflectionProbeUsage;frame.Applied=true;
+ void ApplySurface(Surface surface){
+  Renderer renderer=surface.Renderer;if(renderer==null||!renderer.enabled||!renderer.gameObject.activeInHierarchy)return;
+  surface.LightProbes=renderer.lightProbeUsage;surface.ReflectionProbes=renderer.reflectionProbeUsage;surface.Applied=true;
   renderer.lightProbeUsage=LightProbeUsage.Off;renderer.reflectionProbeUsage=ReflectionProbeUsage.Off;
-  foreach(Slot slot in frame.Slots){
+  foreach(Slot slot in surface.Slots){
    if(slot.Material==null)continue;
    // Original keeps the slot's own block for Restore, and Block is the copy that gets changed. If
    // the slot has no block of its own, the renderer-wide block is used, so its overrides still
@@ -116,16 +116,16 @@ sealed class CinemaBlackout{
  internal void After(Camera camera){if(camera==rendering)Restore();}
  internal void Restore(){
   globals.Restore();
-  foreach(Surface frame in surfaces){
-   Renderer renderer=frame.Renderer;
-   if(frame.Applied){
-    frame.Applied=false;
+  foreach(Surface surface in surfaces){
+   Renderer renderer=surface.Renderer;
+   if(surface.Applied){
+    surface.Applied=false;
     // An empty saved block is restored as null, which removes the per-slot override instead of
     // leaving an empty one.
-    foreach(Slot slot in frame.Slots)if(slot.Applied){slot.Applied=false;if(renderer!=null)renderer.SetPropertyBlock(slot.Original.isEmpty?null:slot.Original,slot.Index);}
+    foreach(Slot slot in surface.Slots)if(slot.Applied){slot.Applied=false;if(renderer!=null)renderer.SetPropertyBlock(slot.Original.isEmpty?null:slot.Original,slot.Index);}
     // Probe usage and, below, the camera's clear flags and colour are put back only if they still
     // hold the blackout values. Changes made by others during the frame are kept.
-    if(renderer!=null){if(renderer.lightProbeUsage==LightProbeUsage.Off)renderer.lightProbeUsage=frame.LightProbes;if(renderer.reflectionProbeUsage==ReflectionProbeUsage.Off)renderer.reflectionProbeUsage=frame.ReflectionProbes;}
+    if(renderer!=null){if(renderer.lightProbeUsage==LightProbeUsage.Off)renderer.lightProbeUsage=surface.LightProbes;if(renderer.reflectionProbeUsage==ReflectionProbeUsage.Off)renderer.reflectionProbeUsage=surface.ReflectionProbes;}
    }
   }
   foreach(Light light in disabledLights)if(light!=null&&!light.enabled)light.enabled=true;

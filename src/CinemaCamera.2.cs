@@ -221,7 +221,7 @@ namespace WhiteKnuckle.Cinema
             int next = i + direction; if (!Valid(i) || !Valid(next)) return;
             // Swaps with the neighbour; moving past either end does nothing and stores no undo
             // step.
-            Remember(); var page = marks[i]; marks[i] = marks[next]; marks[next] = page;
+            Remember(); var mark = marks[i]; marks[i] = marks[next]; marks[next] = mark;
             p.Status = Loc.Text("Порядок точек изменён.", "Point order changed.");
         }
         internal static bool ValidPosition(Vector3 pos) { return CameraMath.Finite(pos.x) && CameraMath.Finite(pos.y) && CameraMath.Finite(pos.z) && Math.Abs(pos.x) <= 1000000 && Math.Abs(pos.y) <= 1000000 && Math.Abs(pos.z) <= 1000000; }
@@ -244,7 +244,7 @@ namespace WhiteKnuckle.Cinema
         internal void GoTo(int i)
         {
             if (!Valid(i) || !p.EnsureFreecam()) return; p.StopTakes();
-            var page = marks[i]; CameraTools.ApplyPose(CameraTools.FreeCamera, page.Position, page.Rotation, page.Fov);
+            var mark = marks[i]; CameraTools.ApplyPose(CameraTools.FreeCamera, mark.Position, mark.Rotation, mark.Fov);
             p.Status = Loc.Text("Камера в точке {0}. Закрой меню для уточнения ракурса.", "Camera at point {0}. Close the menu to adjust the view.", i + 1);
         }
         // Clearing is also undoable.
@@ -279,10 +279,10 @@ namespace WhiteKnuckle.Cinema
             double spline = CameraMath.Smooth(progress) * (Count - 1);
             // Capped at Count-2 so progress 1 stays on the last segment at local 1 instead of
             // indexing past the end.
-            int page = Math.Min(Count - 2, (int)spline);
-            float local = (float)(spline - page);
+            int first = Math.Min(Count - 2, (int)spline);
+            float local = (float)(spline - first);
             // End segments repeat the first or last point as the outer control point.
-            var a = marks[Math.Max(0, page - 1)]; var b = marks[page]; var c = marks[page + 1]; var d = marks[Math.Min(Count - 1, page + 2)];
+            var a = marks[Math.Max(0, first - 1)]; var b = marks[first]; var c = marks[first + 1]; var d = marks[Math.Min(Count - 1, first + 2)];
             var position = new Vector3(
                 (float)CameraMath.Curve(a.Position.x, b.Position.x, c.Position.x, d.Position.x, local),
                 (float)CameraMath.Curve(a.Position.y, b.Position.y, c.Position.y, d.Position.y, local),
@@ -300,8 +300,8 @@ namespace WhiteKnuckle.Cinema
         {
             Revision++;
             foreach (var old in history)
-                for (int i = 0; i < old.Length; i++) { var page = old[i]; page.Position.y += amount; old[i] = page; }
-            for (int i = 0; i < Count; i++) { var page = marks[i]; page.Position.y += amount; marks[i] = page; }
+                for (int i = 0; i < old.Length; i++) { var mark = old[i]; mark.Position.y += amount; old[i] = mark; }
+            for (int i = 0; i < Count; i++) { var mark = marks[i]; mark.Position.y += amount; marks[i] = mark; }
         }
     }
 

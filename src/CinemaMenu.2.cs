@@ -275,35 +275,35 @@ namespace WhiteKnuckle.Cinema
                 inputs["worldSeed"] = GUILayout.TextField(inputs["worldSeed"], field, GUILayout.Width(330f));
                 // The text is read now, while the layout is drawn, and captured into the closure.
                 // The queued action then applies what was typed, not a later state of the field.
-                string command = inputs["worldSeed"];
+                string value = inputs["worldSeed"];
                 LockButton(w.SeedLocked.Value, w.SeedLocked.Value ? Loc.Text("Закреплён", "Fixed") : Loc.Text("Случайный", "Random"), () =>
                 {
                     // Pressing the button while the seed is locked unlocks it, and the stored
                     // value is reapplied with false. When unlocked, the typed value is applied and
                     // locked.
                     if (w.SeedLocked.Value) w.ApplySeed(w.Seed.Value.ToString(CultureInfo.InvariantCulture), false);
-                    else w.ApplySeed(command, true);
+                    else w.ApplySeed(value, true);
                 });
             });
             Row(() => { Btn(Loc.Text("Взять текущий сид", "Use current seed"), () => { w.UseCurrentSeed(); inputs["worldSeed"] = w.Seed.Value.ToString(CultureInfo.InvariantCulture); });
-                string command = inputs["worldSeed"]; Btn(Loc.Text("Применить сид", "Apply seed"), () => w.ApplySeed(command, w.SeedLocked.Value)); });
+                string value = inputs["worldSeed"]; Btn(Loc.Text("Применить сид", "Apply seed"), () => w.ApplySeed(value, w.SeedLocked.Value)); });
             GUILayout.Label(Loc.Text("Сейчас: ", "Current: ") + w.CurrentSeed + Loc.Text(". Закрепляется стартовый сид забега. Изменение вступит в силу при новом запуске уровня.", ". Locks the run's starting seed. Changes apply on a new run."), label);
             GUILayout.Space(12f);
             Row(() =>
             {
                 GUILayout.Label(Loc.Text("Высота игрока, м", "Player height, m"), label, GUILayout.Width(180f));
                 inputs["worldHeight"] = GUILayout.TextField(inputs["worldHeight"], field, GUILayout.Width(330f));
-                string command = inputs["worldHeight"];
+                string value = inputs["worldHeight"];
                 LockButton(w.HeightLocked.Value, w.HeightLocked.Value ? Loc.Text("Возврат включён", "Return enabled") : Loc.Text("Обычный старт", "Normal start"), () =>
                 {
                     // The same toggle rule applies here: when locked it releases the stored
                     // height, and when unlocked it locks the typed height.
                     if (w.HeightLocked.Value) w.ApplyHeight(Format(w.Height.Value), false);
-                    else w.ApplyHeight(command, true);
+                    else w.ApplyHeight(value, true);
                 });
             });
             Row(() => { Btn(Loc.Text("Взять текущую высоту", "Use current height"), () => { if (!w.Ready()) return; inputs["worldHeight"] = Format(w.CurrentHeight); w.ApplyHeight(inputs["worldHeight"], w.HeightLocked.Value); });
-                string command = inputs["worldHeight"]; Btn(Loc.Text("Применить высоту", "Apply height"), () => w.ApplyHeight(command, w.HeightLocked.Value)); });
+                string value = inputs["worldHeight"]; Btn(Loc.Text("Применить высоту", "Apply height"), () => w.ApplyHeight(value, w.HeightLocked.Value)); });
             GUILayout.Label(Loc.Text("Сейчас: ", "Current: ") + w.CurrentHeight.ToString("0.00") + Loc.Text(" м. ", " m. ") + w.PlaceName, label);
             Btn(Loc.Text("Запомнить это место и закрепить оба замка", "Save this location and lock both settings"), () => { if (w.Capture(true)) { inputs["worldSeed"] = w.Seed.Value.ToString(CultureInfo.InvariantCulture); inputs["worldHeight"] = Format(w.Height.Value); } });
             GUILayout.Label(Loc.Text("Сохраняются участок мира, точная позиция и взгляд игрока. При включённом фрикаме сохраняется и его ракурс. Ручное изменение высоты выбирает новую высоту вместо точной точки.", "Saves the world section, exact player position and view. Active freecam view is saved too. Editing the height replaces the exact location with an altitude."), label);

@@ -624,26 +624,26 @@ namespace WhiteKnuckle.Cinema {
             themeNormal = themeHover = themeActive = themeField = null; label = null; pickerButton = null;
         }
         void PortraitPage() {
-            var handIds = p.Portrait;
+            var portrait = p.Portrait;
             GUILayout.Label(Loc.Text("Вертикальная съёмка геймплея", "Portrait gameplay recording"), heading);
-            handIds.Enabled.Value = GUILayout.Toggle(handIds.Enabled.Value, Loc.Text(" Вертикальный режим 9:16 во время игры", " Portrait gameplay mode 9:16"), toggle);
+            portrait.Enabled.Value = GUILayout.Toggle(portrait.Enabled.Value, Loc.Text(" Вертикальный режим 9:16 во время игры", " Portrait gameplay mode 9:16"), toggle);
             GUILayout.Label(Loc.Text("Руки и предметы становятся компактнее и собираются внизу вертикального кадра. Работает в обычном виде от игрока, без фрикама и читов.", "Hands and held items become smaller and move into the lower portrait frame. Works in normal player view without freecam or cheats."), label);
-            handIds.ShowFrame.Value = GUILayout.Toggle(handIds.ShowFrame.Value, Loc.Text(" Показывать рамку и затемнять края", " Show frame and dim the outside"), toggle);
+            portrait.ShowFrame.Value = GUILayout.Toggle(portrait.ShowFrame.Value, Loc.Text(" Показывать рамку и затемнять края", " Show frame and dim the outside"), toggle);
             p.PortraitHud.Fit.Value = GUILayout.Toggle(p.PortraitHud.Fit.Value, Loc.Text(" Подогнать игровой интерфейс под рамку", " Fit gameplay HUD inside the frame"), toggle);
-            handIds.CenterHands.Value = GUILayout.Toggle(handIds.CenterHands.Value, Loc.Text(" Собирать руки и предметы к центру", " Bring hands and held items toward the center"), toggle);
-            Number("handSize", Loc.Text("Размер рук и предметов, %", "Hand and held-item size, %"), handIds.Size, 25f, 100f, 100f);
-            Number("handSpacing", Loc.Text("Расстояние между руками, %", "Hand spacing, %"), handIds.Spacing, 0f, 200f, 200f);
-            LiveNumber("handsHeight", Loc.Text("Высота обеих рук, % экрана", "Both hands height, % of screen"), handIds.Height.Value, -80f, 80f, 80f, handIds.SetHeight);
+            portrait.CenterHands.Value = GUILayout.Toggle(portrait.CenterHands.Value, Loc.Text(" Собирать руки и предметы к центру", " Bring hands and held items toward the center"), toggle);
+            Number("handSize", Loc.Text("Размер рук и предметов, %", "Hand and held-item size, %"), portrait.Size, 25f, 100f, 100f);
+            Number("handSpacing", Loc.Text("Расстояние между руками, %", "Hand spacing, %"), portrait.Spacing, 0f, 200f, 200f);
+            LiveNumber("handsHeight", Loc.Text("Высота обеих рук, % экрана", "Both hands height, % of screen"), portrait.Height.Value, -80f, 80f, 80f, portrait.SetHeight);
             Help(Loc.Text("Высота сдвигает кисть и предмет в ней вместе, без увеличения. Размер и сближение включаются вместе с вертикальным режимом. Рамку можно скрыть отдельно перед записью.", "Height moves each hand and its held item together without changing their size. Size and centering apply in portrait mode. Hide the guide separately before recording."));
             Row(() => {
-                Btn(Loc.Text("Посмотреть в игре", "View in game"), () => { if (CameraTools.Freecam) p.ToggleFreecam(); Close(true); }); Btn(Loc.Text("Вернуть обычный вид", "Restore normal view"), () => { handIds.Reset(); p.PortraitHud.Clear(); p.PortraitHud.Fit.Value = true; inputs.Clear(); });
+                Btn(Loc.Text("Посмотреть в игре", "View in game"), () => { if (CameraTools.Freecam) p.ToggleFreecam(); Close(true); }); Btn(Loc.Text("Вернуть обычный вид", "Restore normal view"), () => { portrait.Reset(); p.PortraitHud.Clear(); p.PortraitHud.Fit.Value = true; inputs.Clear(); });
             }); GUILayout.Space(12f);
             GUILayout.Label(Loc.Text("Отдельная настройка рук", "Individual hand settings"), heading);
-            handIds.HideLeft.Value = GUILayout.Toggle(handIds.HideLeft.Value, Loc.Text(" Скрыть левую руку и её предмет", " Hide left hand and its held item"), toggle);
-            Number("leftHeight", Loc.Text("Высота левой руки, % экрана", "Left hand height, % of screen"), handIds.LeftHeight, -80f, 80f, 80f);
-            handIds.HideRight.Value = GUILayout.Toggle(handIds.HideRight.Value, Loc.Text(" Скрыть правую руку и её предмет", " Hide right hand and its held item"), toggle);
-            Number("rightHeight", Loc.Text("Высота правой руки, % экрана", "Right hand height, % of screen"), handIds.RightHeight, -80f, 80f, 80f);
-            Btn(Loc.Text("Сбросить высоту рук", "Reset hand height"), () => { handIds.ResetHeight(); inputs.Remove("handsHeight"); inputs.Remove("leftHeight"); inputs.Remove("rightHeight"); });
+            portrait.HideLeft.Value = GUILayout.Toggle(portrait.HideLeft.Value, Loc.Text(" Скрыть левую руку и её предмет", " Hide left hand and its held item"), toggle);
+            Number("leftHeight", Loc.Text("Высота левой руки, % экрана", "Left hand height, % of screen"), portrait.LeftHeight, -80f, 80f, 80f);
+            portrait.HideRight.Value = GUILayout.Toggle(portrait.HideRight.Value, Loc.Text(" Скрыть правую руку и её предмет", " Hide right hand and its held item"), toggle);
+            Number("rightHeight", Loc.Text("Высота правой руки, % экрана", "Right hand height, % of screen"), portrait.RightHeight, -80f, 80f, 80f);
+            Btn(Loc.Text("Сбросить высоту рук", "Reset hand height"), () => { portrait.ResetHeight(); inputs.Remove("handsHeight"); inputs.Remove("leftHeight"); inputs.Remove("rightHeight"); });
             GUILayout.Label(Loc.Text("Скрытие и высота работают и без рамки. Хватание и предметы остаются доступными. Инвентарь открывается в обычном виде. Прицел остаётся в центре экрана.", "Visibility and height also work without the frame. Grabbing and held items stay available. The inventory opens in its normal layout. The crosshair stays at screen center."), label);
         }
         void BindingsPage() {

@@ -193,12 +193,12 @@ namespace WhiteKnuckle.Cinema
             if (!CommandConsole.cheatsEnabled) console.ExecuteCommand("cheats true", false);
             if (!CommandConsole.cheatsEnabled) { Status = Loc.Text("Игра не разрешила включить читы для фрикама.", "The game did not enable the cheats required for freecam."); return false; }
             console.ExecuteCommand("freecam true", false);
-            var enabled = CameraTools.FreeCamera != null;
+            var active = CameraTools.FreeCamera != null;
             // Marks that this plugin turned freecam on, so Shutdown only turns off a freecam it
             // started.
-            if (enabled) ownsFreecam = true;
+            if (active) ownsFreecam = true;
             else Status = Loc.Text("Фрикам не включился. Проверь LogOutput.log.", "Freecam did not activate. Check LogOutput.log.");
-            return enabled;
+            return active;
         }
 
         internal void ToggleFreecam()

@@ -42,18 +42,18 @@ internal static class GameLanguage
         // Polls at most once per real-time second unless forced.
         if(!force&&Time.realtimeSinceStartup<nextPoll)return;
         nextPoll=Time.realtimeSinceStartup+1f;
-        string native=null;
+        string steam=null;
         try
         {
-            if(SteamClient.IsValid)native=SteamApps.GameLanguage;
+            if(SteamClient.IsValid)steam=SteamApps.GameLanguage;
         }
         catch(Exception){}
         // A change in Steam's language drops the game's selection so the new Steam language wins.
         // The first reading never clears it because lastSteam starts null.
-        if(lastSteam!=null&&native!=lastSteam)nativeSelection=null;
-        lastSteam=native;
+        if(lastSteam!=null&&steam!=lastSteam)nativeSelection=null;
+        lastSteam=steam;
         // A language chosen in the game always takes precedence over Steam's.
-        Apply(nativeSelection??native);
+        Apply(nativeSelection??steam);
     }
     internal static void BeginNativeStartup()=>nativeStartupDepth++;
     internal static void EndNativeStartup(){if(nativeStartupDepth>0)nativeStartupDepth--;}

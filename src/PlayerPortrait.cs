@@ -440,7 +440,7 @@ namespace WhiteKnuckle.Cinema
             }
         }
         private static Vector2 RemapAnchor(Vector2 anchor, RectTransform parent,
-            RectTransform canvas, float width)
+            RectTransform canvas, float scale)
         {
             // Reposition from the parent's actual footprint.
             Vector3 local = new Vector3(
@@ -450,7 +450,7 @@ namespace WhiteKnuckle.Cinema
             local = canvas.InverseTransformPoint(local);
             // Pulls the point toward the canvas centre by the factor. With centre 0 and scale
             // 0.316, x = 960 becomes about 303.
-            local.x = canvas.rect.center.x + (local.x - canvas.rect.center.x) * width;
+            local.x = canvas.rect.center.x + (local.x - canvas.rect.center.x) * scale;
             local = canvas.TransformPoint(local);
             local = parent.InverseTransformPoint(local);
             // The vertical anchor is returned unchanged.

@@ -156,15 +156,15 @@ namespace WKModUI
             var path = Path.Combine(directory, Filename);
             // True when the file already existed; Connect uses it to block legacy migration over
             // an existing shared setting.
-            var created = File.Exists(path);
+            var existed = File.Exists(path);
             var file = new ConfigFile(path, false) { SaveOnConfigSet = false };
             var choice = file.Bind("General", "Language", "auto", new ConfigDescription(
                 "Language for all compatible Zalteren WK mods. RU/ENG switches every connected mod. auto follows the game; ru = Russian; en = English. / " +
                 "Язык всех совместимых WK-модов Илюшкинса. RU/ENG переключает все подключённые моды. auto = язык игры; ru = русский; en = английский.",
                 new AcceptableValueList<string>("auto", "ru", "en")));
             // Writes the default only for a new file so an existing user value is left as it is.
-            if (!created) file.Save();
-            return new object[] { created, new Func<string>(() => choice.Value),
+            if (!existed) file.Save();
+            return new object[] { existed, new Func<string>(() => choice.Value),
                 new Action<string>(value => { choice.Value = value; file.Save(); }) };
         }
     }
