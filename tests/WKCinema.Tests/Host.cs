@@ -27,6 +27,12 @@ namespace WKCinema.Tests
             Paths.ConfigPath = Path.Combine(Folder, "config");
             Directory.CreateDirectory(Paths.ConfigPath);
             if (config != null) File.WriteAllText(ConfigFile, config);
+            Load();
+        }
+
+        /// <summary>Boots the stand-in game and loads the plug-in as BepInEx does, on a manager object.</summary>
+        protected void Load()
+        {
             StandInGame.Boot();
             GameObject manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);

@@ -50,11 +50,7 @@ namespace WKCinema.Tests
         {
             Engine.Quit(); Engine.Reset();
             AppDomain.CurrentDomain.SetData(SharedLanguage.Protocol, null);
-            StandInGame.Boot();
-            GameObject manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            Plugin = manager.AddComponent<CinemaPlugin>();
-            Engine.Frame();
+            Load();
         }
 
         [Fact]

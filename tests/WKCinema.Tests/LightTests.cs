@@ -33,14 +33,7 @@ namespace WKCinema.Tests
         /// <summary>Quits and loads the plug-in again in the same config folder, as a new start of the game.</summary>
         void Restart()
         {
-            string config = Paths.ConfigPath;
-            Engine.Quit(); Engine.Reset(); Engine.EchoLog = false;
-            Paths.ConfigPath = config;
-            StandInGame.Boot();
-            GameObject manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            Plugin = manager.AddComponent<CinemaPlugin>();
-            Engine.Frame();
+            Engine.Quit(); Engine.Reset(); Load();
         }
 
         CL_Lamp PickLevelLamp()
